@@ -29,8 +29,9 @@ namespace Android
             Assembly.GetExecutingAssembly().GetTypes().Single(t => t.FullName.EndsWith("Resource+" + kind))
                 .GetFields().Single(f => (int)f.GetValue(null) == id).Name;
 
-        public static int Id(string name) => (int)Assembly.GetExecutingAssembly().GetTypes()
-            .Single(t => t.FullName.EndsWith("Resource+Id")).GetField(name).GetValue(null);
+        static Type IdType => Assembly.GetExecutingAssembly().GetTypes().Single(t => t.FullName.EndsWith("Resource+Id"));
+        public static int Id(string name) => (int)IdType.GetField(name).GetValue(null);
+        public static bool IsId(string name) => IdType.GetField(name) != null;
 
         public static string Attr(XElement e, string name) => (string)e.Attribute(ns + name);
 

@@ -61,6 +61,7 @@ namespace Android
         {
             switch (words[0])
             {
+                case "type" or "tap" when words.Length < 2 || !ResourceFiles.IsId(words[1]): Console.WriteLine("Unknown view"); break;
                 case "type": activity.FindViewById<Android.Widget.EditText>(ResourceFiles.Id(words[1])).Text = words.Length > 2 ? words[2] : ""; break;
                 case "tap": activity.FindViewById<Android.Views.View>(ResourceFiles.Id(words[1])).PerformClick(); break;
                 case "share": activity.PerformNewIntent(new Intent(Intent.ActionSend).PutExtra(Intent.ExtraText, string.Join(" ", words.Skip(1)))); break;
