@@ -104,10 +104,8 @@ namespace Video2mp3
                     }
                 }
             });
-            // isActive is set after Start, but the task body runs later on the thread pool, so it
-            // normally sees true.
-            if (!isActive) { task.Start(); }
-            isActive = true;
+            // isActive is set before Start, so the task body on the thread pool always sees true.
+            if (!isActive) { isActive = true; task.Start(); }
         }
     }
 }
