@@ -107,6 +107,86 @@ namespace Video2mp3.Tests
             Assert.Equal(ViewStates.Gone, Ui(() => activity.FindViewById<ProgressBar>(Resource.Id.LoadingBar).Visibility));
         }
 
+        [Fact]
+        public void QueuedLinksDownloadAsMp3InOrder()
+        {
+            Type(url + "clip.mp4");
+            Share(url + "missing.mp4");
+            Share(url + "Second%20Song.mp4");
+            Assert.Equal("Warteschlange (2):", Text(Resource.Id.queCount));
+            Assert.Equal("1. " + url + "missing.mp4\n2. " + url + "Second%20Song.mp4\n", Text(Resource.Id.currentQue));
+            Wait("[Notification 0] " + url + "clip.mp4");
+            gate.Release(3);
+            Wait("Video(s) heruntergeladen!");
+            Assert.Contains("”" + url + "missing.mp4” ist keine gültige Video URL!", Output);
+            Assert.Equal("video bytes of /clip.mp4", File.ReadAllText(Path.Combine(Folder, "clip.mp3")));
+            Assert.Equal("video bytes of /Second%20Song.mp4", File.ReadAllText(Path.Combine(Folder, "Second Song.mp3")));
+            Assert.Equal("Kein Video in der Warteschlange", Text(Resource.Id.currentDownload));
+            Assert.Equal("2 Song(s) Teilen", Text(Resource.Id.ShareButton));
+            Assert.True(Output.LastIndexOf("[Notification 0 cancelled]") > Output.IndexOf("[Notification 0] " + url));
+        }
+
+        [Fact]
+        public void LinksAreRefusedWhenEmptyOrOffline()
+        {
+            Type("");
+            Wait("[Toast] Bitte gib einen Link ein!");
+            Connectivity.NetworkAccess = NetworkAccess.None;
+            Type(url + "clip.mp4");
+            Wait("[Toast] Ein Fehler ist aufgetreten.");
+            Assert.Equal("Kein Video in der Warteschlange", Text(Resource.Id.currentDownload));
+            Connectivity.NetworkAccess = NetworkAccess.Internet;
+            Type(url + "missing.mp4");
+            Connectivity.NetworkAccess = NetworkAccess.None;
+            gate.Release();
+            Wait("[Toast] Prüfe deine Internetverbindung!");
+        }
+
+        [Fact]
+        public void ShareSendsOneSongOrSeveral()
+        {
+            Tap(Resource.Id.ShareButton);
+            Wait("[Toast] Nichts herunter geladen");
+            var first = Path.Combine(Folder, "a.mp3");
+            File.WriteAllText(first, "a");
+            Tap(Resource.Id.ShareButton);
+            Wait("[StartActivity] android.intent.action.SEND type=audio/* data=" + first + " android.intent.extra.STREAM=" + first);
+            var second = Path.Combine(Folder, "b.mp3");
+            File.WriteAllText(second, "b");
+            Tap(Resource.Id.ShareButton);
+            Wait("[StartActivity] android.intent.action.SEND_MULTIPLE type=audio/* android.intent.extra.STREAM=[");
+            var sent = Output.Split('\n').Last(line => line.Contains("SEND_MULTIPLE"));
+            Assert.Contains(first, sent);
+            Assert.Contains(second, sent);
+        }
+
+        [Fact]
+        public void SaveMovesSongsToMusicAndKeepsOnesAlreadyThere()
+        {
+            File.WriteAllText(Path.Combine(Folder, "new.mp3"), "new");
+            File.WriteAllText(Path.Combine(Folder, "kept.mp3"), "second copy");
+            Directory.CreateDirectory(Music);
+            File.WriteAllText(Path.Combine(Music, "kept.mp3"), "first copy");
+            Tap(Resource.Id.saveBtn);
+            Wait("[Toast] Gespeichert unter Music!");
+            Assert.Empty(Directory.GetFiles(Folder));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(Music, "new.mp3")));
+            Assert.Equal("first copy", File.ReadAllText(Path.Combine(Music, "kept.mp3")));
+            Assert.Equal("0 Song(s) Speichern (Music Ordner)", Text(Resource.Id.saveBtn));
+        }
+
+        [Fact]
+        public void PauseAndResumeDuringADownloadFetchItOnce()
+        {
+            Type(url + "clip.mp4");
+            SpinWait.SpinUntil(() => requests == 1, 10000);
+            Ui(() => { activity.PerformPause(); activity.PerformResume(); });
+            SpinWait.SpinUntil(() => requests > 1, 500);
+            Assert.Equal(1, requests);
+            gate.Release(2);
+            Wait("Video(s) heruntergeladen!");
+        }
+
         public void Dispose()
         {
             Connectivity.NetworkAccess = NetworkAccess.Internet;
