@@ -25,13 +25,10 @@ namespace Android
         static readonly XNamespace ns = "http://schemas.android.com/apk/res/android";
         public static readonly string Dir = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        public static string Name(string kind, int id) =>
-            Assembly.GetExecutingAssembly().GetTypes().Single(t => t.FullName.EndsWith("Resource+" + kind))
-                .GetFields().Single(f => (int)f.GetValue(null) == id).Name;
-
-        static Type IdType => Assembly.GetExecutingAssembly().GetTypes().Single(t => t.FullName.EndsWith("Resource+Id"));
-        public static int Id(string name) => (int)IdType.GetField(name).GetValue(null);
-        public static bool IsId(string name) => IdType.GetField(name) != null;
+        static Type Kind(string kind) => Assembly.GetExecutingAssembly().GetTypes().Single(t => t.FullName.EndsWith("Resource+" + kind));
+        public static string Name(string kind, int id) => Kind(kind).GetFields().Single(f => (int)f.GetValue(null) == id).Name;
+        public static int Id(string name) => (int)Kind("Id").GetField(name).GetValue(null);
+        public static bool IsId(string name) => Kind("Id").GetField(name) != null;
 
         public static string Attr(XElement e, string name) => (string)e.Attribute(ns + name);
 
@@ -107,8 +104,7 @@ namespace Android.App
 
     public class NotificationChannel
     {
-        public NotificationChannel(string id, Java.Lang.ICharSequence name, NotificationImportance importance) { Id = id; }
-        public string Id { get; }
+        public NotificationChannel(string id, Java.Lang.ICharSequence name, NotificationImportance importance) { }
         public string Description { get; set; }
     }
 
