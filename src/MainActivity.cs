@@ -257,9 +257,12 @@ namespace Video2mp3
         protected override void OnPause()
         {
             base.OnPause();
-            // Clearing the flag lets the next OnResume or new link start Download again, even if
-            // the async loop is still running.
-            Preferences.Set("downloadIsRunning", false);
+            // The flag is cleared only with an empty queue: while links remain, the async loop is
+            // still running, and a link shared before OnResume must not start a second one.
+            if (GetLinks().Count == 0)
+            {
+                Preferences.Set("downloadIsRunning", false);
+            }
             UpdateUI();
         }
         #endregion

@@ -176,15 +176,17 @@ namespace Video2mp3.Tests
         }
 
         [Fact]
-        public void PauseAndResumeDuringADownloadFetchItOnce()
+        public void PauseResumeOrShareDuringADownloadFetchItOnce()
         {
             Type(url + "clip.mp4");
             SpinWait.SpinUntil(() => requests == 1, 10000);
             Ui(() => { activity.PerformPause(); activity.PerformResume(); });
+            Share(url + "song.mp4");
             SpinWait.SpinUntil(() => requests > 1, 500);
             Assert.Equal(1, requests);
             gate.Release(2);
             Wait("Video(s) heruntergeladen!");
+            Assert.Equal(new[] { "clip.mp3", "song.mp3" }, Directory.GetFiles(Folder).Select(Path.GetFileName).Order());
         }
 
         public void Dispose()

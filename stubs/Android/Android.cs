@@ -69,11 +69,14 @@ namespace Android.App
         protected virtual void OnDestroy() { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults) { }
 
-        // Called by the device, as Android's ActivityThread does.
+        bool resumed;
+
+        // Called by the device, as Android's ActivityThread does: a new intent reaches a paused
+        // activity, which is resumed after it.
         public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
-        public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
-        public void PerformResume() => OnResume();
-        public void PerformPause() => OnPause();
+        public void PerformNewIntent(Intent intent) { if (resumed) { PerformPause(); } OnNewIntent(intent); PerformResume(); }
+        public void PerformResume() { resumed = true; OnResume(); }
+        public void PerformPause() { resumed = false; OnPause(); }
         public void PerformDestroy() => OnDestroy();
 
         public void SetContentView(int layoutResId)
