@@ -7,7 +7,7 @@ namespace Video2mp3
     {
         public partial class Color
         {
-            public const int colorPrimary = 0x7f040000;
+            public const int colorPrimary = 0x7f050000;
         }
 
         public partial class Drawable
@@ -22,14 +22,14 @@ namespace Video2mp3
 
         public partial class Id
         {
-            public const int LinkInput = 0x7f070000;
-            public const int DownloadButton = 0x7f070001;
-            public const int LoadingBar = 0x7f070002;
-            public const int currentDownload = 0x7f070003;
-            public const int queCount = 0x7f070004;
-            public const int currentQue = 0x7f070005;
-            public const int ShareButton = 0x7f070006;
-            public const int saveBtn = 0x7f070007;
+            public const int LinkInput = 0x7f080000;
+            public const int DownloadButton = 0x7f080001;
+            public const int LoadingBar = 0x7f080002;
+            public const int currentDownload = 0x7f080003;
+            public const int queCount = 0x7f080004;
+            public const int currentQue = 0x7f080005;
+            public const int ShareButton = 0x7f080006;
+            public const int saveBtn = 0x7f080007;
         }
 
         public partial class Layout

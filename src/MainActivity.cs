@@ -56,8 +56,8 @@ namespace Video2mp3
             var loadingBar = FindViewById<ProgressBar>(Resource.Id.LoadingBar);
 
             // Shares every file in the app folder: no files shows a toast, one file uses
-            // ActionSend, two or more use ActionSendMultiple. The URIs are parsed from raw file
-            // paths, not content URIs.
+            // ActionSend, two or more use ActionSendMultiple. The files go out as FileProvider
+            // content URIs that the receiving app is granted to read.
             shareBtn.Click += (e, o) =>
             {
                 var myFolder = GetExternalFilesDir(null).ToString() + "/Video2mp3";
@@ -81,7 +81,8 @@ namespace Video2mp3
                 {
                     var intent = new Intent();
                     intent.SetAction(Intent.ActionSend);
-                    var uri = Android.Net.Uri.Parse(filePaths[0]);
+                    var uri = AndroidX.Core.Content.FileProvider.GetUriForFile(this, "com.example.Video2mp3.fileprovider", new Java.IO.File(filePaths[0]));
+                    intent.AddFlags(ActivityFlags.GrantReadUriPermission);
                     intent.PutExtra(Intent.ExtraStream, uri);
                     intent.SetDataAndType(uri, "audio/*");
                     StartActivity(intent);
@@ -93,11 +94,12 @@ namespace Video2mp3
                     var intent = new Intent();
                     intent.SetAction(Intent.ActionSendMultiple);
                     intent.SetType("audio/*");
+                    intent.AddFlags(ActivityFlags.GrantReadUriPermission);
 
                     List<IParcelable> imageUris = new List<IParcelable>();
                     foreach (var filePath in filePaths)
                     {
-                        var uri = Android.Net.Uri.Parse(filePath);
+                        var uri = AndroidX.Core.Content.FileProvider.GetUriForFile(this, "com.example.Video2mp3.fileprovider", new Java.IO.File(filePath));
                         imageUris.Add(uri);
                     }
 

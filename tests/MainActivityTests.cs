@@ -147,17 +147,16 @@ namespace Video2mp3.Tests
         {
             Tap(Resource.Id.ShareButton);
             Wait("[Toast] Nichts herunter geladen");
-            var first = Path.Combine(Folder, "a.mp3");
-            File.WriteAllText(first, "a");
+            File.WriteAllText(Path.Combine(Folder, "a song.mp3"), "a");
+            var first = "content://com.example.Video2mp3.fileprovider/Video2mp3/a%20song.mp3";
             Tap(Resource.Id.ShareButton);
-            Wait("[StartActivity] android.intent.action.SEND type=audio/* data=" + first + " android.intent.extra.STREAM=" + first);
-            var second = Path.Combine(Folder, "b.mp3");
-            File.WriteAllText(second, "b");
+            Wait("[StartActivity] android.intent.action.SEND type=audio/* flags=GrantReadUriPermission data=" + first + " android.intent.extra.STREAM=" + first);
+            File.WriteAllText(Path.Combine(Folder, "b.mp3"), "b");
             Tap(Resource.Id.ShareButton);
-            Wait("[StartActivity] android.intent.action.SEND_MULTIPLE type=audio/* android.intent.extra.STREAM=[");
+            Wait("[StartActivity] android.intent.action.SEND_MULTIPLE type=audio/* flags=GrantReadUriPermission android.intent.extra.STREAM=[");
             var sent = Output.Split('\n').Last(line => line.Contains("SEND_MULTIPLE"));
             Assert.Contains(first, sent);
-            Assert.Contains(second, sent);
+            Assert.Contains("content://com.example.Video2mp3.fileprovider/Video2mp3/b.mp3", sent);
         }
 
         [Fact]

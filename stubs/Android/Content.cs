@@ -35,21 +35,26 @@ namespace Android.Content
         readonly Dictionary<string, object> extras = new Dictionary<string, object>();
         string action, type;
         Android.Net.Uri data;
+        ActivityFlags flags;
 
         public Intent() { }
         public Intent(string action) { this.action = action; }
 
         public Intent SetAction(string action) { this.action = action; return this; }
         public Intent SetType(string type) { this.type = type; return this; }
+        public Intent AddFlags(ActivityFlags flags) { this.flags |= flags; return this; }
         public Intent SetDataAndType(Android.Net.Uri data, string type) { this.data = data; this.type = type; return this; }
         public Intent PutExtra(string name, string value) { extras[name] = value; return this; }
         public Intent PutExtra(string name, IParcelable value) { extras[name] = value; return this; }
         public Intent PutParcelableArrayListExtra(string name, IList<IParcelable> value) { extras[name] = value; return this; }
         public string GetStringExtra(string name) => extras.TryGetValue(name, out var value) ? value as string : null;
 
-        public override string ToString() => action + " type=" + type + (data == null ? "" : " data=" + data) +
+        public override string ToString() => action + " type=" + type + (flags == 0 ? "" : " flags=" + flags) + (data == null ? "" : " data=" + data) +
             string.Concat(extras.Select(e => " " + e.Key + "=" + (e.Value is IEnumerable<IParcelable> list ? "[" + string.Join(", ", list) + "]" : e.Value)));
     }
+
+    [Flags]
+    public enum ActivityFlags { GrantReadUriPermission = 1 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class IntentFilterAttribute : Attribute
