@@ -159,14 +159,14 @@ namespace Video2mp3
         // must match the channel id passed in NotifyLoad.
         private void CreateNotificationChannel()
         {
-            if ((int)Build.VERSION.SdkInt < 26)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 return;
             }
 
             var channelName = "Video2mp3";
             var channelDescription = "Download Benachrichtigung";
-            var channel = new NotificationChannel("0", new Java.Lang.String(channelName), Android.App.NotificationImportance.Default)
+            var channel = new NotificationChannel("0", channelName, Android.App.NotificationImportance.Default)
             {
                 Description = channelDescription
             };

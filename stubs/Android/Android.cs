@@ -107,7 +107,7 @@ namespace Android.App
 
     public class NotificationChannel
     {
-        public NotificationChannel(string id, Java.Lang.ICharSequence name, NotificationImportance importance) { }
+        public NotificationChannel(string id, string name, NotificationImportance importance) { }
         public string Description { get; set; }
     }
 

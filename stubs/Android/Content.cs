@@ -95,7 +95,7 @@ namespace Android.OS
 
     public class Bundle { }
 
-    public enum BuildVersionCodes { Q = 29 }
+    public enum BuildVersionCodes { O = 26, Q = 29 }
 
     public static class Build
     {
@@ -182,14 +182,6 @@ namespace Android.Graphics
 namespace Java.Lang
 {
     public class Object { }
-    public interface ICharSequence { }
-
-    public class String : Object, ICharSequence
-    {
-        readonly string value;
-        public String(string value) { this.value = value; }
-        public override string ToString() => value;
-    }
 }
 
 namespace Java.IO
