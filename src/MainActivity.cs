@@ -370,8 +370,7 @@ namespace Video2mp3
         // (2):".
         private string UpdateQueCount()
         {
-            var listCount = 0;
-            listCount = GetLinks().Count == 0 ? 0 : GetLinks().Count - 1;
+            var listCount = GetLinks().Count == 0 ? 0 : GetLinks().Count - 1;
             return "Warteschlange (" + listCount.ToString() + "):";
         }
 
@@ -489,8 +488,6 @@ namespace Video2mp3
             {
                 list.Add(Preferences.Get("LINKN" + i.ToString(), null));
             }
-
-            var arr = new List<int>();
 
             for (int i = list.Count - 1; i >= 0; i--)
             {
