@@ -96,14 +96,14 @@ namespace Video2mp3
                     intent.SetType("audio/*");
                     intent.AddFlags(ActivityFlags.GrantReadUriPermission);
 
-                    List<IParcelable> imageUris = new List<IParcelable>();
+                    List<IParcelable> songUris = new List<IParcelable>();
                     foreach (var filePath in filePaths)
                     {
                         var uri = AndroidX.Core.Content.FileProvider.GetUriForFile(this, "com.example.Video2mp3.fileprovider", new Java.IO.File(filePath));
-                        imageUris.Add(uri);
+                        songUris.Add(uri);
                     }
 
-                    intent.PutParcelableArrayListExtra(Intent.ExtraStream, imageUris);
+                    intent.PutParcelableArrayListExtra(Intent.ExtraStream, songUris);
                     StartActivity(intent);
                     return;
                 }
