@@ -58,7 +58,7 @@ namespace Video2mp3
             // Shares every file in the app folder: no files shows a toast, one file uses
             // ActionSend, two or more use ActionSendMultiple. The files go out as FileProvider
             // content URIs that the receiving app is granted to read.
-            shareBtn.Click += (e, o) =>
+            shareBtn.Click += (sender, e) =>
             {
                 var myFolder = GetExternalFilesDir(null).ToString() + "/Video2mp3";
 
@@ -112,7 +112,7 @@ namespace Video2mp3
             // Copies each file into the public Music folder and then deletes the original. An
             // existing file of the same name is not overwritten, yet the original is still
             // deleted.
-            saveBtn.Click += (e, o) =>
+            saveBtn.Click += (sender, e) =>
             {
                 var myFolder = GetExternalFilesDir(null).ToString() + "/Video2mp3";
 
@@ -149,7 +149,7 @@ namespace Video2mp3
             };
 
             loadingBar.Visibility = ViewStates.Gone;
-            downloadBtn.Click += async (e, o) =>
+            downloadBtn.Click += async (sender, e) =>
             {
                 AddVideoToQue(linkInput.Text);
             };
